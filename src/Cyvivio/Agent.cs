@@ -175,13 +175,13 @@ internal static class Agent
     }
 
     /// <summary>Requires a matching certificate SHA-256 hash when the operator configures a pin.</summary>
-    private static bool ValidateCertificate(X509Certificate2? certificate, SslPolicyErrors errors, string? expectedPin)
+    internal static bool ValidateCertificate(X509Certificate2? certificate, SslPolicyErrors errors, string? expectedPin)
     {
         if (string.IsNullOrEmpty(expectedPin))
             return errors == SslPolicyErrors.None;
         if (certificate is null)
             return false;
-        var actual = Convert.ToHexString(certificate.GetCertHash(HashAlgorithmName.SHA256));
+        var actual = Convert.ToHexString(SHA256.HashData(certificate.RawData));
         return CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(actual), Encoding.ASCII.GetBytes(expectedPin));
     }
 
