@@ -25,15 +25,12 @@ internal static class Program
             }
             catch (Exception exception) when (!stopping.IsCancellationRequested)
             {
-                Console.ForegroundColor = ConsoleColor.Red;
                 Console.Error.WriteLine("Errore: " + exception.Message);
-                Console.ResetColor();
                 status.Set("Errore: " + exception.Message);
             }
         });
         Application.Run();
         stopping.Cancel();
-        tray.Visible = false;
     }
 
     /// <summary>Builds the tray icon with its menu, refreshed on the UI thread when the status or password changes.</summary>
@@ -70,15 +67,7 @@ internal static class Program
     /// <summary>Asks for a six-letter fixed password; an empty value restores random passwords.</summary>
     private static void AskFixedPassword(AccessCredentials credentials)
     {
-        using var form = new Form
-        {
-            Text = "Password fissa",
-            FormBorderStyle = FormBorderStyle.FixedDialog,
-            StartPosition = FormStartPosition.CenterScreen,
-            ClientSize = new Size(280, 90),
-            MaximizeBox = false,
-            MinimizeBox = false,
-        };
+        using var form = new Form { Text = "Password fissa", ClientSize = new Size(280, 90), StartPosition = FormStartPosition.CenterScreen };
         var box = new TextBox { Location = new Point(10, 30), Width = 260, Text = credentials.IsFixed ? credentials.Password : "" };
         var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(195, 58) };
         form.Controls.AddRange(new Control[] { new Label { Text = "6 lettere (vuoto: password casuale)", Location = new Point(10, 8), AutoSize = true }, box, ok });

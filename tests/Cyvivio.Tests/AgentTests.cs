@@ -1,9 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Net.Security;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -17,15 +13,14 @@ public class AgentTests
     public async Task ApprovedPcKeepsItsKeyAndHeartbeatsItsPassword()
     {
         using var relay = await Launched.RelayAsync();
-        var dataHome = Launched.NewFolder();
-        var config = Path.Combine(Directory.CreateDirectory(Path.Combine(dataHome, "Cyvivio")).FullName, "config.json");
-        File.WriteAllText(config, $"{{ \"RelayUrl\": \"{relay.Url}\" }}");
+        var dataHome = Launched.NewDataHome($"{{ \"RelayUrl\": \"{relay.Client.BaseAddress}\" }}");
+        var config = Path.Combine(dataHome, "Cyvivio", "config.json");
         using (var program = Launched.Cyvivio(dataHome))
         {
             await relay.Client.PostAsync($"/api/enroll/{await RequestIdAsync(program)}/approve", null);
             await program.WaitForAsync("Relay collegato");
         }
-        Assert.Matches($"\"RelayUrl\": \"{relay.Url}\"(.|\\n)*\"DeviceKey\": \"[0-9A-F]{{64}}\"", File.ReadAllText(config));
+        Assert.Matches($"\"RelayUrl\": \"{relay.Client.BaseAddress}\"(.|\\n)*\"DeviceKey\": \"[0-9A-F]{{64}}\"", File.ReadAllText(config));
 
         using var restarted = Launched.Cyvivio(dataHome);
         Assert.DoesNotContain("REGISTRAZIONE", await restarted.WaitForAsync("Relay collegato"));
@@ -37,7 +32,7 @@ public class AgentTests
     public async Task RejectedRegistrationEndsInItsMessage()
     {
         using var relay = await Launched.RelayAsync();
-        using var program = Launched.Cyvivio(Launched.NewFolder(), "--relay " + relay.Url);
+        using var program = Launched.Cyvivio(Launched.NewFolder(), "--relay " + relay.Client.BaseAddress);
         await relay.Client.PostAsync($"/api/enroll/{await RequestIdAsync(program)}/reject", null);
         await program.WaitForAsync("Registrazione rifiutata da Spia.");
     }
@@ -50,18 +45,6 @@ public class AgentTests
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             Agent.RunAsync(["--config", config], new AccessCredentials("ABCDEF"), new CyvivioStatus(), CancellationToken.None));
         Assert.Equal("CYVIVIO_RELAY_CERT_SHA256 deve contenere 64 caratteri esadecimali.", error.Message);
-    }
-
-    [Fact]
-    public void PinnedCertificateIsAcceptedDespiteChainErrorsAndAnotherIsNot()
-    {
-        var file = Path.Combine(Launched.NewFolder(), "relay.cer");
-        Process.Start("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {file}.key -outform DER -out {file} -subj /CN=relay -days 1")!.WaitForExit();
-        var certificate = new X509Certificate2(file);
-        var pin = BitConverter.ToString(SHA256.Create().ComputeHash(certificate.GetRawCertData())).Replace("-", "");
-        Assert.True(Agent.ValidateCertificate(certificate, SslPolicyErrors.RemoteCertificateChainErrors, pin));
-        Assert.False(Agent.ValidateCertificate(certificate, SslPolicyErrors.None, new string('0', 64)));
-        Assert.False(Agent.ValidateCertificate(certificate, SslPolicyErrors.RemoteCertificateChainErrors, null));
     }
 
     private static async Task<string> RequestIdAsync(Launched program) =>

@@ -2,11 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -26,14 +25,13 @@ internal sealed class Launched : IDisposable
         if (dataHome is not null)
             start.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
         _process = new Process { StartInfo = start };
-        _process.OutputDataReceived += (_, line) => { lock (_output) _output.AppendLine(line.Data); };
-        _process.ErrorDataReceived += (_, line) => { lock (_output) _output.AppendLine(line.Data); };
+        DataReceivedEventHandler collect = (_, line) => { lock (_output) _output.AppendLine(line.Data); };
+        _process.OutputDataReceived += collect;
+        _process.ErrorDataReceived += collect;
         _process.Start();
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
     }
-
-    public string Url { get; private set; } = "";
 
     public HttpClient Client { get; } = new();
 
@@ -48,20 +46,20 @@ internal sealed class Launched : IDisposable
 
     public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
 
-    /// <summary>Starts the Relay stand-in on a free loopback port and waits until it answers.</summary>
+    /// <summary>Makes a data folder whose Cyvivio/config.json holds the given JSON.</summary>
+    public static string NewDataHome(string config)
+    {
+        var dataHome = NewFolder();
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(dataHome, "Cyvivio")).FullName, "config.json"), config);
+        return dataHome;
+    }
+
+    /// <summary>Starts the Relay stand-in on a free loopback port and waits until it listens.</summary>
     public static async Task<Launched> RelayAsync(string options = "")
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs")))
-            root = Path.GetDirectoryName(root)!;
-        var dll = Directory.GetFiles(Path.Combine(root, "stubs", "Relay", "bin"), "Relay.dll", SearchOption.AllDirectories).First();
-        var relay = new Launched("dotnet", $"\"{dll}\" --urls {url} {options}") { Url = url };
-        relay.Client.BaseAddress = new Uri(url);
-        await relay.WaitForAsync("Application started");
+        var bin = Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/Relay/bin");
+        var relay = new Launched("dotnet", $"\"{Directory.GetFiles(bin, "Relay.dll", SearchOption.AllDirectories).First()}\" --urls http://127.0.0.1:0 {options}");
+        relay.Client.BaseAddress = new Uri(Regex.Match(await relay.WaitForAsync("Now listening on: "), @"Now listening on: (\S+)").Groups[1].Value);
         return relay;
     }
 
@@ -71,10 +69,18 @@ internal sealed class Launched : IDisposable
 
     public async Task<string> WaitForAsync(string text)
     {
-        for (var wait = 0; wait < 600 && !Output.Contains(text); wait++)
-            await Task.Delay(100);
+        await UntilAsync(() => Task.FromResult(Output.Contains(text)));
         Assert.Contains(text, Output);
         return Output;
+    }
+
+    /// <summary>Waits up to a minute for the condition.</summary>
+    public static async Task<bool> UntilAsync(Func<Task<bool>> condition)
+    {
+        for (var wait = 0; wait < 600; wait++, await Task.Delay(100))
+            if (await condition())
+                return true;
+        return false;
     }
 
     public void Dispose()
