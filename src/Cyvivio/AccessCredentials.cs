@@ -137,5 +137,5 @@ internal sealed class AccessCredentials
         }
     }
 
-    private static string Normalize(string value) => new(value.Where(char.IsLetter).Select(char.ToUpperInvariant).Take(6).ToArray());
+    private static string Normalize(string value) => new(value.Where(char.IsLetter).Select(char.ToUpperInvariant).ToArray());
 }
