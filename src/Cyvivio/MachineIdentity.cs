@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using Microsoft.Win32;
 using System.Security.Principal;
 
 namespace Cyvivio;
